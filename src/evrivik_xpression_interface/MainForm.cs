@@ -345,6 +345,7 @@ namespace evrivik_xpression_interface
                             Log(LoggingType.Error, errorMessage);
                         }
                     }
+                    idx++;
                 }
             }
         }
