@@ -1,0 +1,118 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace evrivik_xpression_interface.Tests
+{
+    /// <summary>
+    /// Runs the built program under Mono in a folder of its own, as a user starts it, and talks to it
+    /// over TCP as a client program does. DISPLAY must name an X display (xvfb-run).
+    /// </summary>
+    public sealed class RunningProgram : IDisposable
+    {
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "evrivik-" + Guid.NewGuid().ToString("N"));
+        private readonly Process process;
+        private readonly StringBuilder output = new StringBuilder();
+        private TcpClient client;
+        private string welcome;
+
+        public RunningProgram(string configuration = null, string engine = null)
+        {
+            Directory.CreateDirectory(Folder);
+            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
+            {
+                File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
+            }
+            if (configuration != null)
+            {
+                File.WriteAllText(Path.Combine(Folder, "Configuration.cfg"), configuration);
+            }
+            var start = new ProcessStartInfo("mono", "evrivik_xpression_interface.exe")
+            {
+                WorkingDirectory = Folder,
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (engine != null)
+            {
+                start.EnvironmentVariables["XPRESSION_ENGINE"] = engine;
+            }
+            process = Process.Start(start);
+            process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+        }
+
+        /// <summary>What the client got on connecting to port 10001.</summary>
+        public string Welcome
+        {
+            get
+            {
+                if (client == null)
+                {
+                    WaitFor(() =>
+                    {
+                        try { client = new TcpClient("127.0.0.1", 10001); return true; }
+                        catch (SocketException) { return false; }
+                    });
+                    client.ReceiveTimeout = 10000;
+                    welcome = Read();
+                }
+                return welcome;
+            }
+        }
+
+        /// <summary>Sends one line and returns the program's answer.</summary>
+        public string Send(string line)
+        {
+            Assert.NotNull(Welcome);
+            byte[] data = Encoding.UTF8.GetBytes(line + "\n");
+            client.GetStream().Write(data, 0, data.Length);
+            return Read();
+        }
+
+        /// <summary>What the engine stand-in printed so far.</summary>
+        public string Output
+        {
+            get { lock (output) return output.ToString(); }
+        }
+
+        /// <summary>The text of LOGS/&lt;type&gt;_&lt;date&gt;.log, empty while there is none.</summary>
+        public string Log(string type)
+        {
+            string logs = Path.Combine(Folder, "LOGS");
+            return Directory.Exists(logs) ? string.Concat(Directory.GetFiles(logs, type + "_*.log").Select(File.ReadAllText)) : string.Empty;
+        }
+
+        public void WaitFor(Func<bool> condition, int seconds = 30)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.Now < until, "timed out");
+                Thread.Sleep(100);
+            }
+        }
+
+        private string Read()
+        {
+            var buffer = new byte[1024];
+            int count = client.GetStream().Read(buffer, 0, buffer.Length);
+            return Encoding.ASCII.GetString(buffer, 0, count);
+        }
+
+        public void Dispose()
+        {
+            client?.Close();
+            Thread.Sleep(300);
+            process.Kill();
+            process.WaitForExit();
+            Directory.Delete(Folder, true);
+        }
+    }
+}

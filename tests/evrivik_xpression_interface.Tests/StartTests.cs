@@ -1,0 +1,31 @@
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace evrivik_xpression_interface.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void StartWithoutConfiguration_WritesPort10001AndAnswersClients()
+        {
+            using (var program = new RunningProgram())
+            {
+                Assert.Equal("Welcome client 1\n", program.Welcome);
+                Assert.Equal("ok", program.Send("hello"));
+                Assert.Equal("[port] 10001", File.ReadAllText(Path.Combine(program.Folder, "Configuration.cfg")).Trim());
+                program.WaitFor(() => program.Log("Status").Contains("APPLICATION STARTED"));
+            }
+        }
+
+        [Fact]
+        public void UnreadableConfigurationLine_IsReportedWithItsNumber()
+        {
+            using (var program = new RunningProgram("[port] 10002\n[port] abc\n"))
+            {
+                program.WaitFor(() => program.Log("Error").Contains("Error online 2 of"));
+            }
+        }
+    }
+}
