@@ -919,7 +919,8 @@ namespace evrivik_xpression_interface
         {
             try
             {
-                var ProgID = Marshal.GetTypeFromCLSID(new Guid("313CF0C8-2F04-4A83-839E-075D70E89FE7"));
+                string engineType = Environment.GetEnvironmentVariable("XPRESSION_ENGINE");
+                var ProgID = engineType == null ? Marshal.GetTypeFromCLSID(new Guid("313CF0C8-2F04-4A83-839E-075D70E89FE7")) : Type.GetType(engineType, true);
                 engine = (xpEngine)Activator.CreateInstance(ProgID);
                 sequencer = engine.Sequencer;
                 engine.ShowGUI(true);
