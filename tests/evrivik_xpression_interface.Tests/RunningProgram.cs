@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -13,11 +14,10 @@ namespace evrivik_xpression_interface.Tests
     /// Runs the built program under Mono in a folder of its own, as a user starts it, and talks to it
     /// over TCP as a client program does. DISPLAY must name an X display (xvfb-run).
     /// </summary>
-    public sealed class RunningProgram : IDisposable
+    public class RunningProgram : IDisposable
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "evrivik-" + Guid.NewGuid().ToString("N"));
         private readonly Process process;
-        private readonly StringBuilder output = new StringBuilder();
         private TcpClient client;
         private string welcome;
 
@@ -32,11 +32,11 @@ namespace evrivik_xpression_interface.Tests
             {
                 File.WriteAllText(Path.Combine(Folder, "Configuration.cfg"), configuration);
             }
-            var start = new ProcessStartInfo("mono", "evrivik_xpression_interface.exe")
+            // Standard output goes to a file: all that the program printed before it answered is there.
+            var start = new ProcessStartInfo("/bin/sh", "-c \"exec mono evrivik_xpression_interface.exe > output.txt\"")
             {
                 WorkingDirectory = Folder,
-                UseShellExecute = false,
-                RedirectStandardOutput = true
+                UseShellExecute = false
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             if (engine != null)
@@ -44,8 +44,6 @@ namespace evrivik_xpression_interface.Tests
                 start.EnvironmentVariables["XPRESSION_ENGINE"] = engine;
             }
             process = Process.Start(start);
-            process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
-            process.BeginOutputReadLine();
         }
 
         /// <summary>What the client got on connecting to port 10001.</summary>
@@ -76,10 +74,17 @@ namespace evrivik_xpression_interface.Tests
             return Read();
         }
 
-        /// <summary>What the engine stand-in printed so far.</summary>
+        /// <summary>What the program (the engine stand-in) printed so far.</summary>
         public string Output
         {
-            get { lock (output) return output.ToString(); }
+            get { return File.ReadAllText(Path.Combine(Folder, "output.txt")); }
+        }
+
+        /// <summary>Waits for the end of the next pass of the program's 5 s cleanup.</summary>
+        public void AfterCleanup()
+        {
+            int passes = Regex.Matches(Log("Data"), "Cleared unused").Count;
+            WaitFor(() => Regex.Matches(Log("Data"), "Cleared unused").Count > passes);
         }
 
         /// <summary>The text of LOGS/&lt;type&gt;_&lt;date&gt;.log, empty while there is none.</summary>
