@@ -1307,9 +1307,9 @@ namespace evrivik_xpression_interface
                     sequencer.GetTakeItemByIndex(i, out seqItem);
                     if (seqItem != null && seqItem.Name == uid)
                     {
-                        isSeqItem = true;
                         if (seqItem.State == OnlineState.osCued || seqItem.State == OnlineState.osPaused)
                         {
+                            isSeqItem = true;
                             seqItem.Execute();
                             string logMessage = string.Format("{0}\tPerformed EXECUTE on template {1}{2}", DateTime.Now.ToString("HH:mm:ss.fff"), seqItem.Name, Environment.NewLine);
                             Log(LoggingType.Status, logMessage);
@@ -1319,7 +1319,7 @@ namespace evrivik_xpression_interface
                 }
                 if (isSeqItem == false)
                 {
-                    sequencer.GetGroupByName(uid, out tiGroup);
+                    sequencer.GetGroupByName("EVRIVIK_" + uid, out tiGroup);
                     if (tiGroup != null)
                     {
                         tiGroup.Execute();
@@ -1342,9 +1342,9 @@ namespace evrivik_xpression_interface
                     sequencer.GetTakeItemByIndex(i, out seqItem);
                     if (seqItem != null && seqItem.Name == uid)
                     {
-                        isSeqItem = true;
                         if (seqItem.State == OnlineState.osOnline || seqItem.State == OnlineState.osPaused)
                         {
+                            isSeqItem = true;
                             seqItem.SetOffline();
                             string logMessage = string.Format("{0}\tPerformed SETOFFLINE on template {1}{2}", DateTime.Now.ToString("HH:mm:ss.fff"), seqItem.Name, Environment.NewLine);
                             Log(LoggingType.Status, logMessage);
@@ -1354,7 +1354,7 @@ namespace evrivik_xpression_interface
                 }
                 if (isSeqItem == false)
                 {
-                    sequencer.GetGroupByName(uid, out tiGroup);
+                    sequencer.GetGroupByName("EVRIVIK_" + uid, out tiGroup);
                     if (tiGroup != null)
                     {
                         tiGroup.SetOffline();
