@@ -38,6 +38,11 @@ namespace evrivik_xpression_interface.Tests
             return program.Output.Substring(printed);
         }
 
+        private string Command(string command, string uid)
+        {
+            return Command(new { command, uid });
+        }
+
         private string Load(string path)
         {
             return Command(new { command = "LOAD", path });
@@ -47,6 +52,16 @@ namespace evrivik_xpression_interface.Tests
         {
             var fields = new[] { Field("Title", "Hello"), Field("Logo", image) };
             return Command(new { command = "CUE", uid, channel, type = "", waitforexecute, scene = new[] { new { name = scene, fields } } });
+        }
+
+        private string CueGroup(string uid, string type, string duration = "10")
+        {
+            var scene = new[]
+            {
+                new { name = "LowerThird", fields = new[] { Field("Title", "Hello") } },
+                new { name = "Ticker", fields = new[] { Field("Line", "News") } }
+            };
+            return Command(new { command = "CUE", uid, channel = 1, type, duration, scene });
         }
 
         private static Dictionary<string, string> Field(string name, string value)
@@ -92,7 +107,7 @@ namespace evrivik_xpression_interface.Tests
         {
             Load(sample);
             Cue("u3", waitforexecute: true);
-            Assert.Matches("take item \\d+ \"u3\" online on output 0", Command(new { command = "EXECUTE", uid = "u3" }));
+            Assert.Matches("take item \\d+ \"u3\" online on output 0", Command("EXECUTE", "u3"));
         }
 
         [Fact]
@@ -115,7 +130,7 @@ namespace evrivik_xpression_interface.Tests
         {
             Load(sample);
             Cue("u6");
-            Assert.Matches("take item \\d+ \"u6\" offline", Command(new { command = "SETOFFLINE", uid = "u6" }));
+            Assert.Matches("take item \\d+ \"u6\" offline", Command("SETOFFLINE", "u6"));
         }
 
         [Fact]
@@ -125,11 +140,59 @@ namespace evrivik_xpression_interface.Tests
             Cue("u7", waitforexecute: true);
             Cue("u8");
             Cue("u9");
-            Command(new { command = "SETOFFLINE", uid = "u9" });
+            Command("SETOFFLINE", "u9");
 
             program.WaitFor(() => Regex.IsMatch(program.Output, "take item \\d+ \"u9\" deleted\nengine: material \"EVRIVIK_MAT_u9_\\d+\" deleted"));
             Assert.DoesNotContain("\"u7\" deleted", program.Output);
             Assert.DoesNotContain("\"u8\" deleted", program.Output);
+        }
+
+        [Fact]
+        public void Cue_SeveralScenes_BuildsAGroupWhoseModeFollowsTheType()
+        {
+            Load(sample);
+            program.AfterCleanup();
+            Assert.Matches(string.Join("\nengine: ",
+                "group (\\d+) \"EVRIVIK_g1\" made",
+                "group \\1 \"EVRIVIK_g1\" Mode gm_RollCrawl",
+                "group \\1 \"EVRIVIK_g1\" Effect ge_Roll",
+                "group \\1 \"EVRIVIK_g1\" Duration 10",
+                "group \\1 \"EVRIVIK_g1\" Seconds 30",
+                "group \\1 \"EVRIVIK_g1\" FrameBufferIndex 0",
+                "take item (\\d+) of scene \"LowerThird\" made in group \"EVRIVIK_g1\"",
+                "take item \\2 named \"g1\"",
+                "\"LowerThird\" object \"Title\" text \"Hello\"",
+                "take item (\\d+) of scene \"Ticker\" made in group \"EVRIVIK_g1\"",
+                "take item \\3 named \"g1\"",
+                "\"Ticker\" object \"Line\" text \"News\""), CueGroup("g1", "ROLL"));
+            Assert.Matches("Mode gm_RollCrawl\nengine: .*Effect ge_Crawl", CueGroup("g2", "SCROLL"));
+            Assert.Matches("Mode gm_Timed\nengine: .*ItemTiming it_PerGroup", CueGroup("g3", "CUT"));
+
+            CueGroup("g4", "ROLL", duration: "");
+            program.WaitFor(() => program.Log("Error").Contains("\"uid\":\"g4\""));
+        }
+
+        [Fact]
+        public void ExecuteAndSetOffline_OfAUidCuedWithSeveralScenes_ReachItsGroup()
+        {
+            Load(sample);
+            program.AfterCleanup();
+            CueGroup("g5", "ROLL");
+            Assert.Matches("group \\d+ \"EVRIVIK_g5\" online", Command("EXECUTE", "g5"));
+            Assert.Matches("group \\d+ \"EVRIVIK_g5\" offline", Command("SETOFFLINE", "g5"));
+        }
+
+        [Fact]
+        public void Cleanup_DeletesGroupsOffAirAndKeepsOnlineOnes()
+        {
+            Load(sample);
+            program.AfterCleanup();
+            CueGroup("g6", "ROLL");
+            CueGroup("g7", "ROLL");
+            Command("EXECUTE", "g7");
+
+            program.WaitFor(() => Regex.IsMatch(program.Output, "group \\d+ \"EVRIVIK_g6\" deleted"));
+            Assert.DoesNotContain("\"EVRIVIK_g7\" deleted", program.Output);
         }
     }
 }
