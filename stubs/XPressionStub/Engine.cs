@@ -28,6 +28,12 @@ namespace XPressionStub
             Console.WriteLine("engine: " + format, args);
         }
 
+        /// <summary>The item at index, or null where there is none.</summary>
+        internal static T At<T>(IList<T> list, int index) where T : class
+        {
+            return index >= 0 && index < list.Count ? list[index] : null;
+        }
+
         public xpSequencer Sequencer => sequencer;
 
         public xpProject ActiveProject => project;
@@ -97,7 +103,7 @@ namespace XPressionStub
 
         public bool GetOutputFrameBuffer(int index, out xpOutputFrameBuffer frameBuffer)
         {
-            frameBuffer = index >= 0 && index < outputs.Length ? outputs[index] : null;
+            frameBuffer = At(outputs, index);
             return frameBuffer != null;
         }
 
@@ -110,7 +116,7 @@ namespace XPressionStub
         {
             lock (materials)
             {
-                material = index >= 0 && index < materials.Count ? materials[index] : null;
+                material = At(materials, index);
             }
             return material != null;
         }

@@ -28,7 +28,7 @@ namespace XPressionStub
         {
             lock (sync)
             {
-                takeItem = index >= 0 && index < items.Count ? items[index] : null;
+                takeItem = Engine.At(items, index);
             }
             return takeItem != null;
         }
@@ -42,7 +42,7 @@ namespace XPressionStub
         {
             lock (sync)
             {
-                group = index >= 0 && index < groups.Count ? groups[index] : null;
+                group = Engine.At(groups, index);
             }
             return group != null;
         }
