@@ -94,9 +94,9 @@ namespace evrivik_xpression_interface.Tests
             return Directory.Exists(logs) ? string.Concat(Directory.GetFiles(logs, type + "_*.log").Select(File.ReadAllText)) : string.Empty;
         }
 
-        public void WaitFor(Func<bool> condition, int seconds = 30)
+        public void WaitFor(Func<bool> condition)
         {
-            var until = DateTime.Now.AddSeconds(seconds);
+            var until = DateTime.Now.AddSeconds(30);
             while (!condition())
             {
                 Assert.True(DateTime.Now < until, "timed out");
@@ -113,7 +113,7 @@ namespace evrivik_xpression_interface.Tests
 
         public void Dispose()
         {
-            client?.Close();
+            client?.Close(); // closed before the program, so that its port is free for the next start
             Thread.Sleep(300);
             process.Kill();
             process.WaitForExit();
