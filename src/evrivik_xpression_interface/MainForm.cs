@@ -1612,7 +1612,7 @@ namespace evrivik_xpression_interface
                         updateStatusConsole(statMessage);
                     }
 
-                    Logs.RemoveAt(0);
+                    lock (Logs) { Logs.RemoveAt(0); }
                 }
                 while (Logs.Count > 0);
             }
@@ -1625,7 +1625,7 @@ namespace evrivik_xpression_interface
             newLog.Content = string.Empty;
             if (logType != null) { newLog.Type = (LoggingType)logType; }
             if (logContent != null) { newLog.Content = logContent; }
-            Logs.Add(newLog);
+            lock (Logs) { Logs.Add(newLog); }
         }
         private void updateStatusConsole(string content)
         {
