@@ -77,7 +77,11 @@ namespace evrivik_xpression_interface.Tests
         /// <summary>What the program (the engine stand-in) printed so far.</summary>
         public string Output
         {
-            get { return File.ReadAllText(Path.Combine(Folder, "output.txt")); }
+            get
+            {
+                string output = Path.Combine(Folder, "output.txt");
+                return File.Exists(output) ? File.ReadAllText(output) : string.Empty;
+            }
         }
 
         /// <summary>Waits for the end of the next pass of the program's 5 s cleanup.</summary>
