@@ -1460,7 +1460,7 @@ namespace evrivik_xpression_interface
                     sequencer.DeleteTakeItemByID(tg.ID);
                 }
 
-                sequencer.GetGroupByName("EVRIVIK", out tiGroup);
+                sequencer.GetGroupByName("EVRIVIK", out xpTakeItemGroup tiGroup); // a local: the window thread uses the field
                 if (tiGroup != null)
                 {
                     List<xpBaseTakeItem> cueZitems = new List<xpBaseTakeItem>();

@@ -150,7 +150,6 @@ namespace evrivik_xpression_interface.Tests
         public void Cue_SeveralScenes_BuildsAGroupWhoseModeFollowsTheType()
         {
             Load(sample);
-            program.AfterCleanup();
             Assert.Matches(string.Join("\nengine: ",
                 "group (\\d+) \"EVRIVIK_g1\" made",
                 "group \\1 \"EVRIVIK_g1\" Mode gm_RollCrawl",
