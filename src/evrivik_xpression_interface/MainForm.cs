@@ -103,6 +103,8 @@ namespace evrivik_xpression_interface
         public xpSequencer sequencer;
         public xpTakeItemGroup tiGroup;
         public xpTakeItem tItem;
+        // groups made by a CUE that wait for their EXECUTE; the cleanup keeps them
+        private HashSet<string> cuedGroups = new HashSet<string>();
         public class sequencerTakeItemsClass
         {
             public xpTakeItem item { get; set; }
@@ -1019,6 +1021,7 @@ namespace evrivik_xpression_interface
                 {
                     //Create group
                     sequencer.CreateGroup("EVRIVIK_" + selectedTemplate.uid, null, out tiGroup);
+                    lock (cuedGroups) { cuedGroups.Add(tiGroup.Name); }
                     switch (selectedTemplate.type)
                     {
                         case templateType.roll:
@@ -1323,6 +1326,7 @@ namespace evrivik_xpression_interface
                     if (tiGroup != null)
                     {
                         tiGroup.Execute();
+                        lock (cuedGroups) { cuedGroups.Remove(tiGroup.Name); }
                         string logMessage = string.Format("{0}\tPerformed EXECUTE on grpup {1}{2}", DateTime.Now.ToString("HH:mm:ss.fff"), tiGroup.Name, Environment.NewLine);
                         Log(LoggingType.Status, logMessage);
                     }
@@ -1358,6 +1362,7 @@ namespace evrivik_xpression_interface
                     if (tiGroup != null)
                     {
                         tiGroup.SetOffline();
+                        lock (cuedGroups) { cuedGroups.Remove(tiGroup.Name); }
                         string logMessage = string.Format("{0}\tPerformed SETOFFLINE on group {1}{2}", DateTime.Now.ToString("HH:mm:ss.fff"), tiGroup.Name, Environment.NewLine);
                         Log(LoggingType.Status, logMessage);
                     }
@@ -1449,9 +1454,12 @@ namespace evrivik_xpression_interface
                     sequencer.GetGroup(grpIndex, out groupTakeitem);
                     if (groupTakeitem.Name.Contains("EVRIVIK_"))
                     {
-                        if (groupTakeitem.IsOnline == false)
+                        lock (cuedGroups)
                         {
-                            cueZgroups.Add(groupTakeitem);
+                            if (groupTakeitem.IsOnline == false && !cuedGroups.Contains(groupTakeitem.Name))
+                            {
+                                cueZgroups.Add(groupTakeitem);
+                            }
                         }
                     }
                 }

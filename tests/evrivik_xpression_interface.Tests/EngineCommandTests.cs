@@ -174,23 +174,26 @@ namespace evrivik_xpression_interface.Tests
         public void ExecuteAndSetOffline_OfAUidCuedWithSeveralScenes_ReachItsGroup()
         {
             Load(sample);
-            program.AfterCleanup();
             CueGroup("g5", "ROLL");
             Assert.Matches("group \\d+ \"EVRIVIK_g5\" online", Command("EXECUTE", "g5"));
             Assert.Matches("group \\d+ \"EVRIVIK_g5\" offline", Command("SETOFFLINE", "g5"));
         }
 
         [Fact]
-        public void Cleanup_DeletesGroupsOffAirAndKeepsOnlineOnes()
+        public void Cleanup_DeletesGroupsTakenOffAirAndKeepsOnlineOnesAndThoseWaitingForExecute()
         {
             Load(sample);
-            program.AfterCleanup();
             CueGroup("g6", "ROLL");
             CueGroup("g7", "ROLL");
+            CueGroup("g8", "ROLL");
+            Command("EXECUTE", "g6");
             Command("EXECUTE", "g7");
+            Command("SETOFFLINE", "g6");
 
             program.WaitFor(() => Regex.IsMatch(program.Output, "group \\d+ \"EVRIVIK_g6\" deleted"));
             Assert.DoesNotContain("\"EVRIVIK_g7\" deleted", program.Output);
+            Assert.DoesNotContain("\"EVRIVIK_g8\" deleted", program.Output);
+            Assert.Matches("group \\d+ \"EVRIVIK_g8\" online", Command("EXECUTE", "g8"));
         }
     }
 }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -82,13 +81,6 @@ namespace evrivik_xpression_interface.Tests
                 string output = Path.Combine(Folder, "output.txt");
                 return File.Exists(output) ? File.ReadAllText(output) : string.Empty;
             }
-        }
-
-        /// <summary>Waits for the end of the next pass of the program's 5 s cleanup.</summary>
-        public void AfterCleanup()
-        {
-            int passes = Regex.Matches(Log("Data"), "Cleared unused").Count;
-            WaitFor(() => Regex.Matches(Log("Data"), "Cleared unused").Count > passes);
         }
 
         /// <summary>The text of LOGS/&lt;type&gt;_&lt;date&gt;.log, empty while there is none.</summary>
