@@ -501,15 +501,15 @@ namespace evrivik_xpression_interface
             try
             {
                 Socket workerSocket = sockServer.EndAccept(asyn);
-                Interlocked.Increment(ref clientId);
+                int workerId = Interlocked.Increment(ref clientId);
                 clients.Add(workerSocket);
-                String msg = "Welcome client " + clientId + "\n";
-                sendMessage(msg, clientId);
-                UpdateClientListControl();
-                // dit hernestart het luisteren naar een client connectie
-                WaitForData(workerSocket, clientId);
+                // dit hernestart het luisteren naar een client connectie, ook als deze client hieronder faalt
                 Thread thread = new Thread(() => sockServer.BeginAccept(new AsyncCallback(OnClientConnect), null));
                 thread.Start();
+                String msg = "Welcome client " + workerId + "\n";
+                sendMessage(msg, workerId);
+                WaitForData(workerSocket, workerId);
+                UpdateClientListControl();
             }
             catch (ObjectDisposedException)
             {
@@ -696,11 +696,11 @@ namespace evrivik_xpression_interface
                 if (clients[i] != null)
                 {
                     Socket client = (Socket)clients[i];
-                    IPEndPoint remoteIpEndPoint = client.RemoteEndPoint as IPEndPoint;
-                    IPHostEntry hostEntry = Dns.GetHostEntry(remoteIpEndPoint.Address);
-                    String clientName = hostEntry.HostName + "  [" + remoteIpEndPoint.Address + "]";
                     if (client.Connected == true)
                     {
+                        IPEndPoint remoteIpEndPoint = client.RemoteEndPoint as IPEndPoint;
+                        IPHostEntry hostEntry = Dns.GetHostEntry(remoteIpEndPoint.Address);
+                        String clientName = hostEntry.HostName + "  [" + remoteIpEndPoint.Address + "]";
                         lstClients.Items.Add(clientName);
                     }
                 }

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Net.Sockets;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -16,6 +17,25 @@ namespace evrivik_xpression_interface.Tests
                 Assert.Equal("ok", program.Send("hello"));
                 Assert.Equal("[port] 10001", File.ReadAllText(Path.Combine(program.Folder, "Configuration.cfg")).Trim());
                 program.WaitFor(() => program.Log("Status").Contains("APPLICATION STARTED"));
+            }
+        }
+
+        [Fact]
+        public void ClientThatResetsOnConnecting_DoesNotStopTheServerAcceptingOthers()
+        {
+            using (var program = new RunningProgram())
+            {
+                program.WaitFor(() =>
+                {
+                    try
+                    {
+                        using (var reset = new TcpClient("127.0.0.1", 10001)) { reset.LingerState = new LingerOption(true, 0); }
+                        return true;
+                    }
+                    catch (SocketException) { return false; }
+                });
+                Assert.StartsWith("Welcome client ", program.Welcome);
+                Assert.Equal("ok", program.Send("hello"));
             }
         }
 
