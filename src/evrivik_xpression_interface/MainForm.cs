@@ -423,6 +423,7 @@ namespace evrivik_xpression_interface
                         if (s.Poll(1000, SelectMode.SelectRead) && s.Available == 0)
                         {
                             s.Disconnect(true);
+                            s.Close();
                             clients[count] = null;
                             UpdateClientListControl();
                         }
@@ -554,6 +555,7 @@ namespace evrivik_xpression_interface
             try
             {
                 int iRx = theSockId.m_currentSocket.EndReceive(asyn);
+                if (iRx == 0) throw new SocketException(10054); // zero bytes: the client closed the connection
                 // Implementatie om de inkomende bericht Char om te zetten in een String?
                 char[] chars = new char[iRx + 1];
                 Decoder d = Encoding.UTF8.GetDecoder();
@@ -586,6 +588,7 @@ namespace evrivik_xpression_interface
                     Log(LoggingType.Status, errorMessage);
                     clients[theSockId.clientId - 1] = null;
                     UpdateClientListControl();
+                    theSockId.m_currentSocket.Close();
                 }
                 else
                 {

@@ -73,6 +73,15 @@ namespace evrivik_xpression_interface.Tests
             return Read();
         }
 
+        /// <summary>Shuts the client's sending side; returns all that the program sends until it closes the connection.</summary>
+        public string ShutdownSending()
+        {
+            client.Client.Shutdown(SocketShutdown.Send);
+            var rest = new MemoryStream();
+            client.GetStream().CopyTo(rest);
+            return Encoding.ASCII.GetString(rest.ToArray());
+        }
+
         /// <summary>What the program (the engine stand-in) printed so far.</summary>
         public string Output
         {

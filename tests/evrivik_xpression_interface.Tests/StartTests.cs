@@ -17,6 +17,7 @@ namespace evrivik_xpression_interface.Tests
                 Assert.Equal("ok", program.Send("hello"));
                 Assert.Equal("[port] 10001", File.ReadAllText(Path.Combine(program.Folder, "Configuration.cfg")).Trim());
                 program.WaitFor(() => program.Log("Status").Contains("APPLICATION STARTED"));
+                Assert.Empty(program.ShutdownSending());
             }
         }
 
