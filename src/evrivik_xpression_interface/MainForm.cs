@@ -1512,7 +1512,7 @@ namespace evrivik_xpression_interface
                 for (int matIndex = 0; matIndex < engine.MaterialCount; matIndex++)
                 {
                     engine.GetMaterial(matIndex, out materialFilter);
-                    if (materialFilter.Name.Contains("EVRIVIK") && materialFilter.Name.Contains(selectedUID))
+                    if (Regex.IsMatch(materialFilter.Name, "^EVRIVIK_MAT_" + Regex.Escape(selectedUID) + "_[0-9]+$"))
                     {
                         result.Add(materialFilter);
                     }

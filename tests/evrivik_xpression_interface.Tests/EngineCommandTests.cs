@@ -137,13 +137,14 @@ namespace evrivik_xpression_interface.Tests
         {
             Load(sample);
             Cue("u7", waitforexecute: true);
-            Cue("u8");
+            Cue("u91");
             Cue("u9");
             Command("SETOFFLINE", "u9");
 
+            // u91's material comes first in the engine's list: it must not be deleted between u9's item and material
             program.WaitFor(() => Regex.IsMatch(program.Output, "take item \\d+ \"u9\" deleted\nengine: material \"EVRIVIK_MAT_u9_\\d+\" deleted"));
             Assert.DoesNotContain("\"u7\" deleted", program.Output);
-            Assert.DoesNotContain("\"u8\" deleted", program.Output);
+            Assert.DoesNotContain("\"u91\" deleted", program.Output);
         }
 
         [Fact]
