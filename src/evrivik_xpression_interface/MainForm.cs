@@ -832,7 +832,7 @@ namespace evrivik_xpression_interface
             { result.uid = data.uid; }
             if (data != null && data.channel > 0)
             { result.channel = data.channel - 1; }
-            if (data != null && data.type != string.Empty)
+            if (data != null && !string.IsNullOrEmpty(data.type))
             {
                 switch (data.type.ToUpper())
                 {

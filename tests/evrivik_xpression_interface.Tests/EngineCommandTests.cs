@@ -50,7 +50,7 @@ namespace evrivik_xpression_interface.Tests
         private string Cue(string uid, string scene = "LowerThird", bool waitforexecute = false, int channel = 1)
         {
             var fields = new[] { Field("Title", "Hello"), Field("Logo", image) };
-            return Command(new { command = "CUE", uid, channel, type = "", waitforexecute, scene = new[] { new { name = scene, fields } } });
+            return Command(new { command = "CUE", uid, channel, waitforexecute, scene = new[] { new { name = scene, fields } } });
         }
 
         private string CueGroup(string uid, string type, string duration = "10")
