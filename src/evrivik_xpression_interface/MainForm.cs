@@ -336,7 +336,7 @@ namespace evrivik_xpression_interface
                             {
                                 if (line.Contains(prop.Name))
                                 {
-                                    prop.SetValue(config, Convert.ToInt16(line.Substring(line.IndexOf("]") + 1).Trim()));
+                                    prop.SetValue(config, Convert.ToInt32(line.Substring(line.IndexOf("]") + 1).Trim()));
                                 }
                             }
                         }
@@ -475,7 +475,7 @@ namespace evrivik_xpression_interface
         {
             try
             {
-                int iPortNumber = Convert.ToInt16(config.port);
+                int iPortNumber = Convert.ToInt32(config.port);
                 sockServer = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 IPEndPoint ipLocal = new IPEndPoint(IPAddress.Any, iPortNumber);
                 // Bind the socket to the local endpoint

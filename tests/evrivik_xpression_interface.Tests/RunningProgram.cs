@@ -17,11 +17,13 @@ namespace evrivik_xpression_interface.Tests
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "evrivik-" + Guid.NewGuid().ToString("N"));
         private readonly Process process;
+        private readonly int port;
         private TcpClient client;
         private string welcome;
 
-        public RunningProgram(string configuration = null, string engine = null)
+        public RunningProgram(string configuration = null, string engine = null, int port = 10001)
         {
+            this.port = port;
             Directory.CreateDirectory(Folder);
             foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
             {
@@ -45,7 +47,7 @@ namespace evrivik_xpression_interface.Tests
             process = Process.Start(start);
         }
 
-        /// <summary>What the client got on connecting to port 10001.</summary>
+        /// <summary>What the client got on connecting to the port.</summary>
         public string Welcome
         {
             get
@@ -54,7 +56,7 @@ namespace evrivik_xpression_interface.Tests
                 {
                     WaitFor(() =>
                     {
-                        try { client = new TcpClient("127.0.0.1", 10001); return true; }
+                        try { client = new TcpClient("127.0.0.1", port); return true; }
                         catch (SocketException) { return false; }
                     });
                     client.ReceiveTimeout = 10000;

@@ -41,10 +41,11 @@ namespace evrivik_xpression_interface.Tests
         }
 
         [Fact]
-        public void UnreadableConfigurationLine_IsReportedWithItsNumber()
+        public void Configuration_SetsThePortAndReportsAnUnreadableLineWithItsNumber()
         {
-            using (var program = new RunningProgram("[port] 10002\n[port] abc\n"))
+            using (var program = new RunningProgram("[port] 40000\n[port] abc\n", port: 40000))
             {
+                Assert.Equal("Welcome client 1\n", program.Welcome);
                 program.WaitFor(() => program.Log("Error").Contains("Error online 2 of"));
             }
         }
