@@ -297,9 +297,12 @@ namespace evrivik_xpression_interface
                     string items = (string)lst.Items[e.Index];
 
                     e.DrawBackground();
-                    e.Graphics.FillRectangle(new SolidBrush(Color.Black), e.Bounds);
-                    e.Graphics.DrawString("•", new Font("Tahoma", 16f, FontStyle.Bold), new SolidBrush(Color.ForestGreen), 5, e.Bounds.Top - 5);
-                    e.Graphics.DrawString(items, new Font("Tahoma", 8f, FontStyle.Bold), new SolidBrush(Color.White), 30, e.Bounds.Top + 2);
+                    e.Graphics.FillRectangle(Brushes.Black, e.Bounds);
+                    using (Font bullet = new Font("Tahoma", 16f, FontStyle.Bold), text = new Font("Tahoma", 8f, FontStyle.Bold))
+                    {
+                        e.Graphics.DrawString("•", bullet, Brushes.ForestGreen, 5, e.Bounds.Top - 5);
+                        e.Graphics.DrawString(items, text, Brushes.White, 30, e.Bounds.Top + 2);
+                    }
                 }
             }
         }
@@ -737,7 +740,7 @@ namespace evrivik_xpression_interface
 
             //Log message data
             string logMessage = string.Format("{0}\tMessage Received: {1}{2}", DateTime.Now.ToString("HH:mm:ss.fff"), iMessage, Environment.NewLine);
-            Log(LoggingType.Data, iMessage);
+            Log(LoggingType.Data, logMessage);
 
             int messages = Regex.Matches(iMessage, "{\"command").Count; // should only be 1 message per input, otherwise are we missing some!?
 
