@@ -35,11 +35,11 @@ namespace evrivik_xpression_interface
         public List<Socket> clients;
         public class SocketPacket
         {
-            public System.Net.Sockets.Socket m_currentSocket;
+            public Socket m_currentSocket;
             public int clientId;
             public byte[] dataBuffer = new byte[8192];
             // Constructor which takes a Socket and a client number
-            public SocketPacket(System.Net.Sockets.Socket socket, int clientNumber)
+            public SocketPacket(Socket socket, int clientNumber)
             {
                 m_currentSocket = socket;
                 clientId = clientNumber;
@@ -143,7 +143,6 @@ namespace evrivik_xpression_interface
 
         private void Form1_KeyDown(object sender, KeyEventArgs e)
         {
-            string message = string.Empty;
             switch (e.KeyCode)
             {
                 case Keys.F1: break;
@@ -276,7 +275,7 @@ namespace evrivik_xpression_interface
         private void ConsoleGotFocus(object sender, EventArgs e)
         {
             // simulate pressing tab to get out of the richtextbox
-            System.Windows.Forms.SendKeys.Send("{tab}");
+            SendKeys.Send("{tab}");
         }
         /// <summary>
         /// Draws the ListBox Items
@@ -398,7 +397,7 @@ namespace evrivik_xpression_interface
                 }
                 catch (Exception ex)
                 {
-                    string errorMessage = string.Format("{0}\t<bgMonitoring_DoWork>\tError while monitoring: {1}.{2}", DateTime.Now.ToString("HH:mm:ss.fff"), ex.Message.ToString(), Environment.NewLine);
+                    string errorMessage = string.Format("{0}\t<bgMonitoring_DoWork>\tError while monitoring: {1}.{2}", DateTime.Now.ToString("HH:mm:ss.fff"), ex.Message, Environment.NewLine);
                     Log(LoggingType.Error, errorMessage);
                 }
             }
@@ -478,9 +477,8 @@ namespace evrivik_xpression_interface
         {
             try
             {
-                int iPortNumber = Convert.ToInt32(config.port);
                 sockServer = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                IPEndPoint ipLocal = new IPEndPoint(IPAddress.Any, iPortNumber);
+                IPEndPoint ipLocal = new IPEndPoint(IPAddress.Any, config.port);
                 // Bind the socket to the local endpoint
                 sockServer.Bind(ipLocal);
                 // Start listening
@@ -528,7 +526,7 @@ namespace evrivik_xpression_interface
         }
 
         // Start waiting for data from the client
-        public void WaitForData(System.Net.Sockets.Socket s, int clientNumber)
+        public void WaitForData(Socket s, int clientNumber)
         {
             try
             {
@@ -567,13 +565,11 @@ namespace evrivik_xpression_interface
 
                 Log(LoggingType.Data, tempData);
 
-                MethodInvoker methodInvokerDelegate2 = () => processMessage(tempData);
-                this.Invoke(methodInvokerDelegate2);
+                this.Invoke(new MethodInvoker(() => processMessage(tempData)));
 
                 String responseString = "ok";
-                byte[] byData = System.Text.Encoding.ASCII.GetBytes(responseString);
-                Socket server = theSockId.m_currentSocket;
-                server.Send(byData);
+                byte[] byData = Encoding.ASCII.GetBytes(responseString);
+                theSockId.m_currentSocket.Send(byData);
 
                 WaitForData(theSockId.m_currentSocket, theSockId.clientId);
             }
@@ -701,7 +697,7 @@ namespace evrivik_xpression_interface
             {
                 if (clients[i] != null)
                 {
-                    Socket client = (Socket)clients[i];
+                    Socket client = clients[i];
                     if (client.Connected == true)
                     {
                         IPEndPoint remoteIpEndPoint = client.RemoteEndPoint as IPEndPoint;
@@ -720,7 +716,7 @@ namespace evrivik_xpression_interface
         private void sendMessage(string msg, int clientNumber)
         {
             // Convert the reply to byte array
-            byte[] byData = System.Text.Encoding.ASCII.GetBytes(msg);
+            byte[] byData = Encoding.ASCII.GetBytes(msg);
 
             Socket client = clients[clientNumber - 1];
             client.Send(byData);
@@ -951,7 +947,6 @@ namespace evrivik_xpression_interface
                 {
                     // Find and remove existing possible EVRIVIK-groups
                     List<xpTakeItemGroup> cueZgroups = new List<xpTakeItemGroup>();
-                    cueZgroups.Clear();
                     xpTakeItemGroup groupTakeitem;
                     for (int grpIndex = 0; grpIndex < sequencer.GroupCount; grpIndex++)
                     {
@@ -979,8 +974,7 @@ namespace evrivik_xpression_interface
                             do
                             {
                                 tiGroup.GetFirstTakeItem(out xpBaseTakeItem takeItem);
-                                int takeIndex = takeItem.ID;
-                                sequencer.DeleteTakeItemByID(takeIndex);
+                                sequencer.DeleteTakeItemByID(takeItem.ID);
                             }
                             while (tiGroup.ItemCount > 0);
                         }
@@ -1127,7 +1121,6 @@ namespace evrivik_xpression_interface
             xpVideoShader newVideo;
 
             string logMessage;
-            Boolean exists;
 
 
             switch (objectType)
@@ -1138,8 +1131,7 @@ namespace evrivik_xpression_interface
                     Log(LoggingType.Status, logMessage);
                     break;
                 case PropertyType.pt_Material:
-                    exists = File.Exists(value);
-                    if (exists)
+                    if (File.Exists(value))
                     {
                         Interlocked.Increment(ref matCounter);
                         newMaterial = engine.CreateMaterial();
@@ -1179,7 +1171,6 @@ namespace evrivik_xpression_interface
             xpVideoShader newVideo;
 
             string logMessage;
-            Boolean exists;
 
             switch (objectType.ToUpper())
             {
@@ -1193,8 +1184,7 @@ namespace evrivik_xpression_interface
                 case "SLAB":
                 case "SPHERE":
                 case "BACKGROUND":
-                    exists = File.Exists(value);
-                    if (exists)
+                    if (File.Exists(value))
                     {
                         Interlocked.Increment(ref matCounter);
                         newMaterial = engine.CreateMaterial();
@@ -1435,7 +1425,7 @@ namespace evrivik_xpression_interface
                 }
                 catch (Exception ex)
                 {
-                    string errorMessage = string.Format("{0}\t<bgGarbage_DoWork>\tError while running the Garbage Collector: {1}.{2}", DateTime.Now.ToString("HH:mm:ss.fff"), ex.Message.ToString(), Environment.NewLine);
+                    string errorMessage = string.Format("{0}\t<bgGarbage_DoWork>\tError while running the Garbage Collector: {1}.{2}", DateTime.Now.ToString("HH:mm:ss.fff"), ex.Message, Environment.NewLine);
                     Log(LoggingType.Error, errorMessage);
                 }
             }
@@ -1452,7 +1442,6 @@ namespace evrivik_xpression_interface
             {
                 // Find and remove existing possible EVRIVIK-Takeitems, (DELAYED) offline and &/ not in use
                 List<xpTakeItemGroup> cueZgroups = new List<xpTakeItemGroup>();
-                cueZgroups.Clear();
                 xpTakeItemGroup groupTakeitem;
 
                 for (int grpIndex = 0; grpIndex < sequencer.GroupCount; grpIndex++)
@@ -1478,7 +1467,6 @@ namespace evrivik_xpression_interface
                 if (tiGroup != null)
                 {
                     List<xpBaseTakeItem> cueZitems = new List<xpBaseTakeItem>();
-                    cueZitems.Clear();
                     if (tiGroup.ItemCount > 0)
                     {
                         tiGroup.GetFirstTakeItem(out xpBaseTakeItem takeItem);
@@ -1609,8 +1597,7 @@ namespace evrivik_xpression_interface
                 {
                     iLog = Logs[0];
                     //determine type file to write to
-                    string theType = iLog.Type.ToString();
-                    string logFile = String.Format("{0}{1}_{2}.log", Path.GetFullPath(Path.Combine(Application.ExecutablePath, @"..\LOGS\")), theType, startTime.ToString("yyyyMMdd"));
+                    string logFile = String.Format("{0}{1}_{2}.log", Path.GetFullPath(Path.Combine(Application.ExecutablePath, @"..\LOGS\")), iLog.Type, startTime.ToString("yyyyMMdd"));
 
                     //create LOGS folder
                     if (!Directory.Exists(Path.GetFullPath(Path.Combine(Application.ExecutablePath, @"..\LOGS\"))))
@@ -1622,8 +1609,7 @@ namespace evrivik_xpression_interface
 
                     if (iLog.Type == LoggingType.Status)
                     {
-                        string statMessage = string.Format("{0}", iLog.Content);
-                        updateStatusConsole(statMessage);
+                        updateStatusConsole(iLog.Content);
                     }
 
                     lock (Logs) { Logs.RemoveAt(0); }
