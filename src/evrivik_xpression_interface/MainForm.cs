@@ -552,15 +552,15 @@ namespace evrivik_xpression_interface
         /// <param name="asyn">Delegate</param>
         public void OnDataReceived(IAsyncResult asyn)
         {
-            SocketPacket theSockId = (SocketPacket)asyn.AsyncState;
+            SocketPacket socketPacket = (SocketPacket)asyn.AsyncState;
             try
             {
-                int iRx = theSockId.m_currentSocket.EndReceive(asyn);
+                int iRx = socketPacket.m_currentSocket.EndReceive(asyn);
                 if (iRx == 0) throw new SocketException(10054); // zero bytes: the client closed the connection
                 // Implementatie om de inkomende bericht Char om te zetten in een String?
                 char[] chars = new char[iRx + 1];
                 Decoder d = Encoding.UTF8.GetDecoder();
-                int charLen = d.GetChars(theSockId.dataBuffer, 0, iRx, chars, 0);
+                int charLen = d.GetChars(socketPacket.dataBuffer, 0, iRx, chars, 0);
                 String tempData = new String(chars).Replace("\0", string.Empty);
 
                 Log(LoggingType.Data, tempData);
@@ -569,9 +569,9 @@ namespace evrivik_xpression_interface
 
                 String responseString = "ok";
                 byte[] byData = Encoding.ASCII.GetBytes(responseString);
-                theSockId.m_currentSocket.Send(byData);
+                socketPacket.m_currentSocket.Send(byData);
 
-                WaitForData(theSockId.m_currentSocket, theSockId.clientId);
+                WaitForData(socketPacket.m_currentSocket, socketPacket.clientId);
             }
             catch (ObjectDisposedException)
             {
@@ -583,11 +583,11 @@ namespace evrivik_xpression_interface
             {
                 if (se.ErrorCode == 10054) // Error code for Connection reset by peer
                 {
-                    string errorMessage = string.Format("{0}\tClient {1} disconnected{2}", DateTime.Now.ToString("HH:mm:ss.fff"), theSockId.clientId.ToString(), Environment.NewLine);
+                    string errorMessage = string.Format("{0}\tClient {1} disconnected{2}", DateTime.Now.ToString("HH:mm:ss.fff"), socketPacket.clientId.ToString(), Environment.NewLine);
                     Log(LoggingType.Status, errorMessage);
-                    clients[theSockId.clientId - 1] = null;
+                    clients[socketPacket.clientId - 1] = null;
                     UpdateClientListControl();
-                    theSockId.m_currentSocket.Close();
+                    socketPacket.m_currentSocket.Close();
                 }
                 else
                 {
@@ -707,9 +707,9 @@ namespace evrivik_xpression_interface
                     }
                 }
             }
-            var notNullVal = from x in clients.Select(x => x) where x != null select x;
-            panClients.Height = notNullVal.Count() * lstClients.ItemHeight + 22;
-            panConsole.Height = 340 - (notNullVal.Count() * lstClients.ItemHeight + 22);
+            var openClients = clients.Where(x => x != null);
+            panClients.Height = openClients.Count() * lstClients.ItemHeight + 22;
+            panConsole.Height = 340 - (openClients.Count() * lstClients.ItemHeight + 22);
             lstClients.Invalidate();
         }
 
@@ -923,9 +923,9 @@ namespace evrivik_xpression_interface
         {
             try
             {
-                string engineType = Environment.GetEnvironmentVariable("XPRESSION_ENGINE");
-                var ProgID = engineType == null ? Marshal.GetTypeFromCLSID(new Guid("313CF0C8-2F04-4A83-839E-075D70E89FE7")) : Type.GetType(engineType, true);
-                engine = (xpEngine)Activator.CreateInstance(ProgID);
+                string engineTypeName = Environment.GetEnvironmentVariable("XPRESSION_ENGINE");
+                var engineType = engineTypeName == null ? Marshal.GetTypeFromCLSID(new Guid("313CF0C8-2F04-4A83-839E-075D70E89FE7")) : Type.GetType(engineTypeName, true);
+                engine = (xpEngine)Activator.CreateInstance(engineType);
                 sequencer = engine.Sequencer;
                 engine.ShowGUI(true);
                 XP = true;
@@ -1219,7 +1219,7 @@ namespace evrivik_xpression_interface
         {
             if (XP == true)
             {
-                var seqIndex = sequencer.ItemCount;
+                var itemCount = sequencer.ItemCount;
 
                 Boolean isSeqItem = false;
                 xpTakeItem seqItem;
@@ -1229,7 +1229,7 @@ namespace evrivik_xpression_interface
                 xpScene onlineScene;
 
 
-                for (int i = 0; i < seqIndex; i++)
+                for (int i = 0; i < itemCount; i++)
                 {
                     sequencer.GetTakeItemByIndex(i, out seqItem);
                     if (seqItem != null)
@@ -1241,11 +1241,11 @@ namespace evrivik_xpression_interface
                             if (seqItem.State == OnlineState.osOnline)
                             {
                                 var fbIndex = seqItem.FrameBufferIndex;
-                                var l = seqItem.Layer;
+                                var layer = seqItem.Layer;
                                 xpOutputFrameBuffer fb;
 
                                 engine.GetOutputFrameBuffer(fbIndex, out fb);
-                                fb.GetSceneOnLayer(l, out onlineScene);
+                                fb.GetSceneOnLayer(layer, out onlineScene);
                                 if (onlineScene != null)
                                 {
                                     if (selectedTemplate.fields != null)
@@ -1298,10 +1298,10 @@ namespace evrivik_xpression_interface
         {
             if (XP == true)
             {
-                var seqIndex = sequencer.ItemCount;
+                var itemCount = sequencer.ItemCount;
                 Boolean isSeqItem = false;
                 xpTakeItem seqItem;
-                for (int i = 0; i < seqIndex; i++)
+                for (int i = 0; i < itemCount; i++)
                 {
                     sequencer.GetTakeItemByIndex(i, out seqItem);
                     if (seqItem != null && seqItem.Name == uid)
@@ -1334,10 +1334,10 @@ namespace evrivik_xpression_interface
         {
             if (XP == true)
             {
-                var seqIndex = sequencer.ItemCount;
+                var itemCount = sequencer.ItemCount;
                 Boolean isSeqItem = false;
                 xpTakeItem seqItem;
-                for (int i = 0; i < seqIndex; i++)
+                for (int i = 0; i < itemCount; i++)
                 {
                     sequencer.GetTakeItemByIndex(i, out seqItem);
                     if (seqItem != null && seqItem.Name == uid)
