@@ -556,7 +556,7 @@ namespace evrivik_xpression_interface
             try
             {
                 int iRx = socketPacket.m_currentSocket.EndReceive(asyn);
-                if (iRx == 0) throw new SocketException(10054); // zero bytes: the client closed the connection
+                if (iRx == 0) throw new SocketException((int)SocketError.ConnectionReset); // zero bytes: the client closed the connection
                 // Implementatie om de inkomende bericht Char om te zetten in een String?
                 char[] chars = new char[iRx + 1];
                 Decoder d = Encoding.UTF8.GetDecoder();
@@ -581,7 +581,7 @@ namespace evrivik_xpression_interface
             }
             catch (SocketException se)
             {
-                if (se.ErrorCode == 10054) // Error code for Connection reset by peer
+                if (se.ErrorCode == (int)SocketError.ConnectionReset)
                 {
                     string errorMessage = string.Format("{0}\tClient {1} disconnected{2}", DateTime.Now.ToString("HH:mm:ss.fff"), socketPacket.clientId.ToString(), Environment.NewLine);
                     Log(LoggingType.Status, errorMessage);
