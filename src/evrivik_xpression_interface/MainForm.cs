@@ -1011,10 +1011,10 @@ namespace evrivik_xpression_interface
                 xpPublishedObject scenePublishedObject;
 
                 //Check for existence of TakeItems
-                int seqIndex = getSequencerIndex(selectedTemplate.uid);
-                if (seqIndex > -1)
+                int takeItemID = getSequencerItemID(selectedTemplate.uid);
+                if (takeItemID > -1)
                 {
-                    sequencer.DeleteTakeItemByID(seqIndex);
+                    sequencer.DeleteTakeItemByID(takeItemID);
                 }
 
                 if (selectedTemplate.template.Count > 1)
@@ -1369,7 +1369,7 @@ namespace evrivik_xpression_interface
 
         #region Helper functions
         //helper function(s)
-        private int getSequencerIndex(string uid)
+        private int getSequencerItemID(string uid)
         {
             //find sequencer take item by name
             int result = -1;
